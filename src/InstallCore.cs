@@ -27,16 +27,18 @@ internal class InstallCore {
     /// </summary>
     public static void Plain(string path) { if ((File.Exists(path) || Directory.Exists(path)) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new IOException("Pasta redirecionada. Entre em contato com a EVTEVIO."); }
 
+    // Where COM activation is missing (Mono), the stand-in WshShell takes the shell object's place.
+    private static object Shell() { try { return Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); } catch (NotImplementedException) { return new WshShell(); } }
     public static string LinkTarget(string path) {
         object shell = null, shortcut = null;
         try {
-            shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            shell = Shell();
             dynamic sh = shell; dynamic link = sh.CreateShortcut(path); shortcut = link; return (string)link.TargetPath;
         }
         finally {
             // The COM wrappers are released at once rather than left to the finalizer.
-            if (shortcut != null) Marshal.FinalReleaseComObject(shortcut);
-            if (shell != null) Marshal.FinalReleaseComObject(shell);
+            if (shortcut != null && Marshal.IsComObject(shortcut)) Marshal.FinalReleaseComObject(shortcut);
+            if (shell != null && Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
         }
     }
     public static bool WriteLink(string path, string target) {
@@ -45,13 +47,13 @@ internal class InstallCore {
         Plain(path); if (File.Exists(path)) { if (!string.Equals(LinkTarget(path), target, StringComparison.OrdinalIgnoreCase)) throw new IOException("Já existe um atalho com esse nome. Solicite orientação à EVTEVIO."); return false; }
         object shell = null, shortcut = null;
         try {
-            shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            shell = Shell();
             dynamic sh = shell; dynamic link = sh.CreateShortcut(path); shortcut = link; link.TargetPath = target; link.WorkingDirectory = Path.GetDirectoryName(target); link.Description = "Abrir atendimento com a EVTEVIO"; link.Save();
             return true;
         }
         finally {
-            if (shortcut != null) Marshal.FinalReleaseComObject(shortcut);
-            if (shell != null) Marshal.FinalReleaseComObject(shell);
+            if (shortcut != null && Marshal.IsComObject(shortcut)) Marshal.FinalReleaseComObject(shortcut);
+            if (shell != null && Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
         }
     }
     public static void RemoveLink(string path, string target) { if (File.Exists(path) && string.Equals(LinkTarget(path), target, StringComparison.OrdinalIgnoreCase)) File.Delete(path); }

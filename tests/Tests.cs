@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Threading;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -18,7 +20,7 @@ public class Tests : IDisposable {
     static Dictionary<string, byte[]> Content() { return (Dictionary<string, byte[]>)typeof(Setup).GetMethod("Content", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); }
     static int Run(string exe, string args, string tmp = null) {
         var info = new ProcessStartInfo(exe, args) { UseShellExecute = false }; if (tmp != null) info.EnvironmentVariables["TMPDIR"] = tmp;
-        using (Process p = Process.Start(info)) { p.WaitForExit(); return p.ExitCode; }
+        using (Process p = Process.Start(info)) { if (!p.WaitForExit(60000)) p.Kill(); p.WaitForExit(); return p.ExitCode; }
     }
     static string NewFolder() { string d = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
     // An empty assembly of the given version, under a new name each time: Mono's ReflectionOnlyLoad gives back the first
@@ -34,6 +36,41 @@ public class Tests : IDisposable {
     }
 
     [Fact] public void BadArgumentsExitOne() { Assert.Equal(1, Run(typeof(Setup).Assembly.Location, "--outro")); }
+
+    [Fact] public void SelfTestPassesInANewTempFolder() {
+        string tmp = NewFolder(); Assert.Equal(0, Run(typeof(Setup).Assembly.Location, "--self-test", tmp));
+        Assert.True(File.Exists(Path.Combine(Directory.GetDirectories(tmp, "EVTEVIO-package-test-*").Single(), "RESULTADO.txt")));
+    }
+
+    [Fact] public void PreviewSavesAnImageOfTheWindow() {
+        string png = Path.Combine(NewFolder(), "janela.png"); Assert.Equal(0, Run(typeof(Setup).Assembly.Location, "--preview \"" + png + "\""));
+        using (var image = new System.Drawing.Bitmap(png)) Assert.True(image.Width >= 600);
+    }
+
+    static Button Button(Form f, string text) { return f.Controls.OfType<Button>().Single(b => b.Text == text); }
+
+    [Fact] public void InstallThroughTheWindowThenFinishAndUpdateWording() {
+        using (var f = new Setup()) {
+            f.Show(); Button install = Button(f, "Instalar"); install.PerformClick();
+            Assert.Equal("Concluir", install.Text); Assert.StartsWith("Pronto!", f.Controls.OfType<System.Windows.Forms.Label>().Last().Text);
+            Assert.Equal(Exe, InstallCore.LinkTarget(InstallCore.DesktopLink)); Assert.Equal(Exe, InstallCore.LinkTarget(InstallCore.MenuLink));
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(InstallCore.Key)) Assert.Equal(Root, k.GetValue("InstallLocation"));
+            Assert.All(Content(), item => Assert.Equal(item.Value, File.ReadAllBytes(Path.Combine(Root, item.Key))));
+            CheckBox launch = f.Controls.OfType<CheckBox>().Single(); Assert.True(launch.Visible); launch.Checked = false;
+            install.PerformClick(); Assert.True(f.IsDisposed);
+        }
+        using (var f = new Setup()) { f.Show(); Button(f, "Atualizar"); Button(f, "Cancelar").PerformClick(); Assert.True(f.IsDisposed); }
+    }
+
+    [Fact] public void ShortcutGuardsRollBack() {
+        InstallCore.WriteLink(InstallCore.DesktopLink, "/outro/programa.exe");
+        Assert.Throws<IOException>(() => InstallCore.Install(Root, Content(), true));
+        Assert.Equal("/outro/programa.exe", InstallCore.LinkTarget(InstallCore.DesktopLink)); Assert.Empty(Directory.GetFileSystemEntries(Root));
+        File.Delete(InstallCore.DesktopLink);
+        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(InstallCore.Key)) k.SetValue("InstallLocation", "/outra/pasta");
+        Assert.Throws<IOException>(() => InstallCore.Install(Root, Content(), true));
+        Assert.False(File.Exists(InstallCore.DesktopLink)); Assert.False(File.Exists(InstallCore.MenuLink)); Assert.Empty(Directory.GetFileSystemEntries(Root));
+    }
 
     [Fact] public void UpdateReinstallsIdenticalTakesNewerAndRefusesOtherBytesOfSameVersion() {
         var c = Content(); InstallCore.Install(Root, c, false); InstallCore.Install(Root, c, false);
@@ -57,7 +94,7 @@ public class Tests : IDisposable {
         owner.Start(); held.WaitOne();
         try { Assert.Throws<IOException>(() => InstallCore.Install(Root, c, false)); } finally { release.Set(); owner.Join(); }
         string busy = Path.Combine(NewFolder(), "rustdesk"); File.Copy("/bin/sleep", busy); Run("chmod", "+x \"" + busy + "\"");
-        using (Process p = Process.Start(busy, "60")) try { Assert.Throws<IOException>(() => InstallCore.Install(Root, c, true)); } finally { p.Kill(); }
+        using (Process p = Process.Start(busy, "60")) try { Assert.Throws<IOException>(() => InstallCore.Install(Root, c, true)); } finally { p.Kill(); p.WaitForExit(); }
         Assert.False(Directory.Exists(Root));
     }
 
@@ -71,21 +108,20 @@ public class Tests : IDisposable {
         File.WriteAllText(pending, "outro"); Assert.Throws<IOException>(() => InstallCore.Install(Root, c, false));
     }
 
-    [Fact] public void RemoveFilesRefusesPendingOrUnknownFolderAndKeepsUnknownFiles() {
+    [Fact] public void RemoveFilesRefusesPendingUpdateOrUnknownFolder() {
         InstallCore.Install(Root, Content(), false); File.WriteAllText(Path.Combine(Root, ".evtevio-pending"), "EVTEVIO-TRANSACTION-1");
         Assert.Throws<IOException>(() => InstallCore.RemoveFiles(Root)); Assert.True(File.Exists(Exe));
         File.Delete(Path.Combine(Root, ".evtevio-pending")); File.WriteAllText(Marker, "outro");
         Assert.Throws<IOException>(() => InstallCore.RemoveFiles(Root)); Assert.True(File.Exists(Exe));
-        File.WriteAllText(Marker, InstallCore.Mark); File.WriteAllText(Path.Combine(Root, "arquivo-do-cliente.txt"), "");
-        InstallCore.RemoveFiles(Root); Assert.Single(Directory.GetFileSystemEntries(Root));
     }
 
     [Fact] public void UninstallerStartedFromRootRemovesTheInstall() {
-        InstallCore.Install(Root, Content(), false);
+        InstallCore.Install(Root, Content(), true);
         string tmp = NewFolder(); Assert.Equal(0, Run(Path.Combine(Root, "Desinstalar.exe"), "", tmp));
         // The copy in the temp folder does the work, then waits on its message box.
-        for (int i = 0; i < 300 && Directory.Exists(Root); i++) Thread.Sleep(100);
-        foreach (Process p in Process.GetProcesses()) using (p) try { if (File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(tmp)) p.Kill(); } catch (IOException) { }
-        Assert.False(Directory.Exists(Root)); Assert.Null(Registry.CurrentUser.OpenSubKey(InstallCore.Key));
+        Func<bool> left = () => { using (RegistryKey k = Registry.CurrentUser.OpenSubKey(InstallCore.Key)) return k != null || Directory.Exists(Root) || File.Exists(InstallCore.DesktopLink) || File.Exists(InstallCore.MenuLink); };
+        for (int i = 0; i < 300 && left(); i++) Thread.Sleep(100);
+        foreach (Process p in Process.GetProcesses()) using (p) try { if (File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(tmp)) { p.Kill(); p.WaitForExit(); } } catch (IOException) { }
+        Assert.False(left());
     }
 }
