@@ -119,7 +119,8 @@ internal class InstallCore {
         } catch { foreach (string link in links) { try { RemoveLink(link, Path.Combine(root, Exe)); } catch { } } Recover(root); throw; }
     }
     public static void CheckNotBusy() {
-        foreach (Process p in Process.GetProcesses()) using (p) { string name = p.ProcessName; if (name.IndexOf("rustdesk", StringComparison.OrdinalIgnoreCase) >= 0 || name == "EVTEVIO-Suporte-Rapido") throw new IOException("Conclua o atendimento e feche o suporte pela bandeja antes de atualizar."); }
+        // A process that exits during the scan has no name left to read, and is not running.
+        foreach (Process p in Process.GetProcesses()) using (p) { string name; try { name = p.ProcessName; } catch (InvalidOperationException) { continue; } if (name.IndexOf("rustdesk", StringComparison.OrdinalIgnoreCase) >= 0 || name == "EVTEVIO-Suporte-Rapido") throw new IOException("Conclua o atendimento e feche o suporte pela bandeja antes de atualizar."); }
     }
     private static string Backup(string root, string name) { return Path.Combine(root, ".evtevio-old-" + name); }
     private static void BeginTransaction(string root) {
