@@ -14,7 +14,7 @@ using Xunit;
 
 // Run with HOME set to a fresh temp folder: Root, the desktop and Mono's registry are then the tests' own.
 public class Tests : IDisposable {
-    static readonly string Root = InstallCore.Root, Exe = Path.Combine(Root, InstallCore.Exe), Marker = Path.Combine(Root, "evtevio-install.txt");
+    static readonly string Root = InstallCore.Root, Exe = Path.Combine(Root, InstallCore.Exe), Marker = Path.Combine(Root, "evtevio-install.txt"), SetupExe = typeof(Setup).Assembly.Location;
     public Tests() { Environment.CurrentDirectory = Environment.GetEnvironmentVariable("HOME"); Dispose(); }
     public void Dispose() { if (Directory.Exists(Root)) Directory.Delete(Root, true); File.Delete(InstallCore.DesktopLink); File.Delete(InstallCore.MenuLink); Registry.CurrentUser.DeleteSubKeyTree(InstallCore.Key, false); }
     static Dictionary<string, byte[]> Content() { return (Dictionary<string, byte[]>)typeof(Setup).GetMethod("Content", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null); }
@@ -35,15 +35,15 @@ public class Tests : IDisposable {
         Assert.Equal("BA-78-16-BF-8F-01-CF-EA-41-41-40-DE-5D-AE-22-23-B0-03-61-A3-96-17-7A-9C-B4-10-FF-61-F2-00-15-AD", InstallCore.Hash(f));
     }
 
-    [Fact] public void BadArgumentsExitOne() { Assert.Equal(1, Run(typeof(Setup).Assembly.Location, "--outro")); }
+    [Fact] public void BadArgumentsExitOne() { Assert.Equal(1, Run(SetupExe, "--outro")); }
 
     [Fact] public void SelfTestPassesInANewTempFolder() {
-        string tmp = NewFolder(); Assert.Equal(0, Run(typeof(Setup).Assembly.Location, "--self-test", tmp));
+        string tmp = NewFolder(); Assert.Equal(0, Run(SetupExe, "--self-test", tmp));
         Assert.True(File.Exists(Path.Combine(Directory.GetDirectories(tmp, "EVTEVIO-package-test-*").Single(), "RESULTADO.txt")));
     }
 
     [Fact] public void PreviewSavesAnImageOfTheWindow() {
-        string png = Path.Combine(NewFolder(), "janela.png"); Assert.Equal(0, Run(typeof(Setup).Assembly.Location, "--preview \"" + png + "\""));
+        string png = Path.Combine(NewFolder(), "janela.png"); Assert.Equal(0, Run(SetupExe, "--preview \"" + png + "\""));
         using (var image = new System.Drawing.Bitmap(png)) Assert.True(image.Width >= 600);
     }
 
