@@ -15,7 +15,7 @@ internal class Setup : Form {
     static Dictionary<string,byte[]> Content(){var m=new Dictionary<string,byte[]>();foreach(string n in new[]{"EVTEVIO-Suporte-Rapido.exe","Desinstalar.exe","LICENCA-RustDesk.txt","SOBRE.txt"}){using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream(n))using(var o=new MemoryStream()){s.CopyTo(o);m.Add(n,o.ToArray());}}return m;}
     public Setup(){Text="Instalar — EVTEVIO Suporte Rápido";ClientSize=new Size(600,410);FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;MinimizeBox=false;StartPosition=FormStartPosition.CenterScreen;BackColor=Color.White;Font=new Font("Segoe UI",10f);
       var top=new Panel();top.Location=new Point(0,0);top.Size=new Size(600,110);top.BackColor=Color.FromArgb(17,35,37);Controls.Add(top);
-      var a=new Label();a.Text="EVTEVIO";a.ForeColor=Color.FromArgb(115,237,166);a.Font=new Font("Segoe UI",25f,FontStyle.Bold);a.Location=new Point(30,15);a.AutoSize=true;top.Controls.Add(a);
+      var brand=new Label();brand.Text="EVTEVIO";brand.ForeColor=Color.FromArgb(115,237,166);brand.Font=new Font("Segoe UI",25f,FontStyle.Bold);brand.Location=new Point(30,15);brand.AutoSize=true;top.Controls.Add(brand);
       var sub=new Label();sub.Text="Suporte Rápido";sub.ForeColor=Color.White;sub.Location=new Point(33,70);sub.AutoSize=true;top.Controls.Add(sub);
       var title=new Label();title.Text="Seu suporte a um clique de distância";title.Font=new Font("Segoe UI",15f,FontStyle.Bold);title.Location=new Point(30,135);title.Size=new Size(540,35);Controls.Add(title);
       var txt=new Label();txt.Text="Cria um atalho na área de trabalho para você abrir\no atendimento com a EVTEVIO sempre que precisar.";txt.Location=new Point(32,185);txt.Size=new Size(530,55);Controls.Add(txt);
