@@ -33,7 +33,7 @@ internal class InstallCore {
         object shell = null, shortcut = null;
         try {
             shell = Shell();
-            dynamic sh = shell; dynamic link = sh.CreateShortcut(path); shortcut = link; return (string)link.TargetPath;
+            dynamic sh = shell; dynamic link = sh.CreateShortcut(path); shortcut = link; return link.TargetPath;
         }
         finally {
             // The COM wrappers are released at once rather than left to the finalizer.
@@ -102,7 +102,7 @@ internal class InstallCore {
             // The new bytes go to a stage file and are then swapped in with File.Replace, so the
             // target is never left half written. CreateNew fails on a leftover stage file, which
             // Recover removes.
-            if (File.Exists(path)) { byte[] old = File.ReadAllBytes(path); if (Convert.ToBase64String(old) != Convert.ToBase64String(item.Value)) { string temp = Path.Combine(root, ".evtevio-stage-" + item.Key); using (FileStream fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) fs.Write(item.Value, 0, item.Value.Length); File.Replace(temp, path, null); } }
+            if (File.Exists(path)) { if (Convert.ToBase64String(File.ReadAllBytes(path)) != Convert.ToBase64String(item.Value)) { string temp = Path.Combine(root, ".evtevio-stage-" + item.Key); using (FileStream fs = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) fs.Write(item.Value, 0, item.Value.Length); File.Replace(temp, path, null); } }
             else { using (FileStream fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { created.Add(path); fs.Write(item.Value, 0, item.Value.Length); } }
         }
         string marker = Path.Combine(root, "evtevio-install.txt"); if (!File.Exists(marker)) using (StreamWriter writer = new StreamWriter(new FileStream(marker, FileMode.CreateNew))) { created.Add(marker); writer.Write(Mark); }
