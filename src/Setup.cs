@@ -31,7 +31,7 @@ internal class Setup : Form {
     void Run(){
       // A second click after a successful install only finishes: it opens the tool if the box is
       // ticked, shows any launch error, and closes the window either way.
-      if(done){if(launch.Checked){try{Process.Start(Path.Combine(InstallCore.Root,"EVTEVIO-Suporte-Rapido.exe"));}catch(Exception ex){MessageBox.Show(ex.Message,"EVTEVIO Suporte Rápido");}}Close();return;}
+      if(done){if(launch.Checked){try{Process.Start(Path.Combine(InstallCore.Root,InstallCore.Exe));}catch(Exception ex){MessageBox.Show(ex.Message,"EVTEVIO Suporte Rápido");}}Close();return;}
       // Both buttons are disabled and the form is repainted so the status text appears before the
       // synchronous install blocks the UI thread; the finally block turns them back on.
       install.Enabled=false;close.Enabled=false;status.Text="Preparando o atalho de suporte…";Refresh();
@@ -59,7 +59,7 @@ internal class Setup : Form {
         // RemoveFiles must leave the unknown user file in place; if it is gone, the self-test
         // fails.
         InstallCore.RemoveFiles(root); if(!File.Exists(user)) throw new Exception("User file removed");
-        string link=Path.Combine(root,"Teste.lnk"); string exe=Path.Combine(root,"EVTEVIO-Suporte-Rapido.exe");
+        string link=Path.Combine(root,"Teste.lnk"); string exe=Path.Combine(root,InstallCore.Exe);
         InstallCore.WriteLink(link,exe); if(!string.Equals(InstallCore.LinkTarget(link),exe,StringComparison.OrdinalIgnoreCase)) throw new Exception("Shortcut mismatch");
         InstallCore.RemoveLink(link,exe);
         File.WriteAllText(Path.Combine(root,"RESULTADO.txt"),"PASS: payload, reinstalação idêntica, atalho e remoção com preservação de arquivo desconhecido. Integração real ao perfil e inicialização do RustDesk não executadas.",System.Text.Encoding.UTF8);
